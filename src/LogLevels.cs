@@ -1,0 +1,7 @@
+namespace DiiBookUpdate
+{
+    public enum LogLevels
+    {
+        Error
+    }
+}
