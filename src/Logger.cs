@@ -72,7 +72,7 @@ namespace DiiBookUpdate
                 {
 					DateTime dt = DateTime.Now;
 					StringBuilder sb = new StringBuilder();
-                    var log = string.Format(logFormat, args);
+                    var log = args.Length == 0 ? logFormat : string.Format(logFormat, args);
                     sb.AppendFormat("<{0}><{1}>[{2}] {3}", logLevel, dt, logType, log);
 
 					lock (instance)

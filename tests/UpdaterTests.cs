@@ -277,6 +277,11 @@ namespace DiiBookUpdate.Tests
 			Logger.Error(LogTypes.Update, "mark {0} {1}", mark, 42);
 
 			Assert.Contains(File.ReadAllLines(log), line => line.StartsWith("<Error><") && line.EndsWith("[Update] mark " + mark + " 42"));
+
+			// 异常文字中的花括号不当作格式
+			Logger.Exception(LogTypes.Update, new Exception("{" + mark + "}"));
+
+			Assert.Contains("System.Exception: {" + mark + "}", File.ReadAllText(log));
 		}
 	}
 }
