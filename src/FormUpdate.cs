@@ -66,6 +66,7 @@ namespace DiiBookUpdate
 				{
 					Logger.Exception(LogTypes.Update, ex);
 					MessageBox.Show(this, ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					return;
 				}
 			}
 			else
