@@ -24,6 +24,7 @@ namespace DiiBookUpdate
 		protected override void OnClosed(EventArgs e)
 		{
 			base.OnClosed(e);
+			_client.CancelAsync();
 			_client.Dispose();
 		}
 
@@ -34,6 +35,11 @@ namespace DiiBookUpdate
 
 		private void _client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
+			if (e.Cancelled)
+			{
+				return;
+			}
+
 			if (e.Error == null)
 			{
 				try
