@@ -340,7 +340,7 @@ namespace DiiBookUpdate
 			this.notifyIcon1.Visible = false;
 		}
 
-		internal new void Show(List<DownloadItem> downloadList, string saveFolder)
+		internal void Show(List<DownloadItem> downloadList, string saveFolder)
 		{ 		
 			_downloadList = downloadList;
 			_saveFolder = saveFolder;
